@@ -539,9 +539,9 @@ namespace Ems.Messaging
         // here spawns a thread that actually checks the connection on the below interval setting.
         private Thread backgroundThread;
         /// <summary>
-        /// A named, manual-reset handle: once set it stays set, so the poller loop ends for good.
+        /// A manual-reset handle: once set it stays set, so the poller loop ends for good.
         /// </summary>
-        EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset, Guid.NewGuid().ToString());
+        EventWaitHandle eventWaitHandle = new EventWaitHandle(false, EventResetMode.ManualReset);
 
         public void Stop()
         {
@@ -734,7 +734,7 @@ namespace Ems.Messaging
             if (!string.IsNullOrEmpty(scriptName))
                 return scriptName;
 
-            return UNKNOWN_SCRIPT_MESSAGE;
+            return string.IsNullOrEmpty(q.Properties.DefaultMessage) ? UNKNOWN_SCRIPT_MESSAGE : q.Properties.DefaultMessage;
         }
 
 
