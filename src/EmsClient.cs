@@ -83,20 +83,28 @@ namespace Ems.Messaging
 
         private void RemoveConnection(string connectionName, EmsConnection connection)
         {
-            _EmsConnections.Remove(connectionName);
+            // Only this connection leaves the cache; one that another thread has built since stays.
+            lock (_EmsConnections)
+            {
+                if (_EmsConnections.ContainsKey(connectionName) && _EmsConnections[connectionName] == connection)
+                    _EmsConnections.Remove(connectionName);
+            }
             connection.Dispose();
         }
 
         private EmsConnection GetConnection(string queuename)
         {
 
-            // The check and the insert are separate calls, so two threads entering at once can
-            // each build a connection for the same queue, and only the last one is kept.
-            if (!_EmsConnections.ContainsKey(queuename))
+            // The check and the insert run under one lock, so two threads entering at once share
+            // one connection for the same queue.
+            lock (_EmsConnections)
             {
-                _EmsConnections[queuename] = new EmsConnection(queuename, GetQueue(queuename), EmsConnection.ConnectTypeEnum.Producer);
+                if (!_EmsConnections.ContainsKey(queuename))
+                {
+                    _EmsConnections[queuename] = new EmsConnection(queuename, GetQueue(queuename), EmsConnection.ConnectTypeEnum.Producer);
+                }
+                return _EmsConnections[queuename];
             }
-            return _EmsConnections[queuename];
 
         }
 
@@ -216,15 +224,24 @@ namespace Ems.Messaging
             // Use the factory to create the connection object
             emsConnection = emsConnectionFactory.CreateConnection(properties.Username, properties.Password);
 
-            // Create a session
-            emsSession = emsConnection.CreateSession(false, Session.CLIENT_ACKNOWLEDGE);
+            try
+            {
+                // Create a session
+                emsSession = emsConnection.CreateSession(false, Session.CLIENT_ACKNOWLEDGE);
 
-            // Create the destination
-            emsDestination = emsSession.CreateQueue(properties.QueueName);
-            if (connectType == ConnectTypeEnum.Producer)
-                emsProducer = emsSession.CreateProducer(emsDestination);
-            else
-                emsConsumer = emsSession.CreateConsumer(emsDestination);
+                // Create the destination
+                emsDestination = emsSession.CreateQueue(properties.QueueName);
+                if (connectType == ConnectTypeEnum.Producer)
+                    emsProducer = emsSession.CreateProducer(emsDestination);
+                else
+                    emsConsumer = emsSession.CreateConsumer(emsDestination);
+            }
+            catch
+            {
+                // The caller gets no object to dispose, so the opened connection is closed here.
+                Dispose();
+                throw;
+            }
 
 
         }
@@ -429,6 +446,9 @@ namespace Ems.Messaging
             }
             catch (Exception ex)
             {
+                if (q != null)
+                    q.Dispose();
+
                 // The notification key includes the queue name, so each queue's connect failures
                 // are rate-limited separately.
                 _NotificationService.InvokeNotification("Q_CONNECT_FAIL_" + queueName, ex.Message);
@@ -458,6 +478,9 @@ namespace Ems.Messaging
             // This reads from _QReaders, so the retry reuses the same properties object, and the
             // state shown by GetState stays current.
             _QBadListeners[listenerQueue.Connection.ConnectionName] = _QReaders[listenerQueue.Connection.ConnectionName];
+
+            // Closing the dead session hands its unacknowledged message back to the queue.
+            listenerQueue.Dispose();
         }
 
         private void Q_OnReceive(object sender, EMSMessageEventArgs m)
@@ -612,21 +635,29 @@ namespace Ems.Messaging
             try
             {
                 var files = System.IO.Directory.GetFiles(this._WorkingFolder);
-                // One failure aborts the rest of this pass and the failing file is not deleted, so
-                // it is retried every 500 ms until it succeeds.
+                // A failing file is not deleted, so it is retried every 500 ms until it succeeds;
+                // the files after it in this pass are still processed.
                 for (int n = 0; n < files.Length; n++)
                 {
                     string sFullFile = files[n];
 
-                    EmsMessage message = JsonConvert.DeserializeObject<EmsMessage>
-                        (System.IO.File.ReadAllText(sFullFile));
+                    try
+                    {
+                        EmsMessage message = JsonConvert.DeserializeObject<EmsMessage>
+                            (System.IO.File.ReadAllText(sFullFile));
 
-                    _Host.CreateMessage(
-                        message.Source, message.ScriptName, message.Message, "");
+                        _Host.CreateMessage(
+                            message.Source, message.ScriptName, message.Message, "");
 
-                    // The file is deleted only after the host accepts the message; a crash between
-                    // the two calls hands the message to the host again on the next pass.
-                    System.IO.File.Delete(sFullFile);
+                        // The file is deleted only after the host accepts the message; a crash between
+                        // the two calls hands the message to the host again on the next pass.
+                        System.IO.File.Delete(sFullFile);
+                    }
+                    catch (Exception ex)
+                    {
+                        _NotificationService.InvokeNotification("AILDB_CREATEMESSAGE_FAILED", ex.Message);
+                        ConfigLogger.Instance.LogCritical(LogCategory, ex);
+                    }
 
                 }
 

@@ -169,19 +169,28 @@ namespace Ems.Messaging.Tests
             {
                 Directory.CreateDirectory(cache);
             }
-            TestHost.WaitFor(() => State("ds.orders").Status == "Connected");
-            Assert.Empty(_Host.Calls("CreateMessage"));
+            // The rebuilt listener gets the message again, as the failed one was never acknowledged.
+            TestHost.WaitFor(() => _Host.Calls("CreateMessage").Length == 1);
+            Assert.Equal("CreateMessage|ds.orders|NewOrder|" + text + "|", _Host.Calls("CreateMessage")[0]);
         }
 
         [Fact]
         public void Job12_13_a_file_the_host_cannot_take_is_notified_once_and_stays()
         {
-            string file = Path.Combine(WorkFolder, "malformed.txt");
+            File.WriteAllText(Path.Combine(WorkFolder, "a.txt"), "");
+            File.WriteAllText(Path.Combine(WorkFolder, "b.txt"), "");
+            // The poller lists the folder in this same order: the first file fails, the next one
+            // still reaches the host.
+            string[] files = Directory.GetFiles(WorkFolder);
+            string file = files[0];
             File.WriteAllText(file, "{ not json");
+            File.WriteAllText(files[1], "{\"Source\":\"later\",\"ScriptName\":\"Later\",\"Message\":\"after\"}");
             try
             {
                 Start();
 
+                TestHost.WaitFor(() => _Host.Calls("CreateMessage").Length == 1);
+                Assert.Equal("CreateMessage|later|Later|after|", _Host.Calls("CreateMessage")[0]);
                 TestHost.WaitFor(() => _Host.Calls("SendSMS|AILDB").Length == 1);
                 // Several passes of the poller, 500 ms apart, fail on the same file.
                 System.Threading.Thread.Sleep(1500);
@@ -192,6 +201,7 @@ namespace Ems.Messaging.Tests
             finally
             {
                 File.Delete(file);
+                File.Delete(files[1]);
             }
         }
 
