@@ -214,12 +214,12 @@ namespace Ems.Messaging
 
             // A fresh GUID in the client ID makes every connection, including reconnects, register
             // with a distinct client ID on the server.
-            string clientId_temp = Environment.MachineName + "-AiL-" + Guid.NewGuid().ToString();
+            string clientId = Environment.MachineName + "-AiL-" + Guid.NewGuid().ToString();
 
-            ConfigLogger.Instance.LogInfo(LogCategory, "Create connection using " + clientId_temp + " for server " + properties.ServerUrl + "@" + properties.QueueName);
+            ConfigLogger.Instance.LogInfo(LogCategory, "Create connection using " + clientId + " for server " + properties.ServerUrl + "@" + properties.QueueName);
 
             // Create a connection factory object
-            ConnectionFactory emsConnectionFactory = new ConnectionFactory(properties.ServerUrl, clientId_temp);
+            ConnectionFactory emsConnectionFactory = new ConnectionFactory(properties.ServerUrl, clientId);
 
             // Use the factory to create the connection object
             emsConnection = emsConnectionFactory.CreateConnection(properties.Username, properties.Password);
