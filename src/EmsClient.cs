@@ -202,9 +202,9 @@ namespace Ems.Messaging
         EmsQueueProperties _Properties;
         public EmsQueueProperties Properties { get { return _Properties; } set { _Properties = value; } }
 
-        private readonly System.Threading.ReaderWriterLockSlim _LockDictionary = new System.Threading.ReaderWriterLockSlim();
-        public void LockConnection() { _LockDictionary.EnterWriteLock(); }
-        public void UnLockConnection() { _LockDictionary.ExitWriteLock(); }
+        private readonly System.Threading.ReaderWriterLockSlim _ConnectionLock = new System.Threading.ReaderWriterLockSlim();
+        public void LockConnection() { _ConnectionLock.EnterWriteLock(); }
+        public void UnLockConnection() { _ConnectionLock.ExitWriteLock(); }
 
 
         public EmsConnection(string connectionName, EmsQueueProperties properties, ConnectTypeEnum connectType)
