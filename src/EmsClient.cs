@@ -479,8 +479,10 @@ namespace Ems.Messaging
             // state shown by GetState stays current.
             _QBadListeners[listenerQueue.Connection.ConnectionName] = _QReaders[listenerQueue.Connection.ConnectionName];
 
-            // Closing the dead session hands its unacknowledged message back to the queue.
-            listenerQueue.Dispose();
+            // Closing the dead session hands its unacknowledged message back to the queue. The lock
+            // keeps Stop from stopping this listener while it is disposed.
+            lock (_QListeners)
+                listenerQueue.Dispose();
         }
 
         private void Q_OnReceive(object sender, EMSMessageEventArgs m)
@@ -572,10 +574,13 @@ namespace Ems.Messaging
 
             // Listeners are stopped before the poller is signalled; Join then waits up to one poll
             // cycle for the poller to exit.
-            foreach (var listener in this._QListeners)
+            lock (_QListeners)
             {
-                listener.Value.OnReceive -= Q_OnReceive;
-                listener.Value.Stop();
+                foreach (var listener in this._QListeners)
+                {
+                    listener.Value.OnReceive -= Q_OnReceive;
+                    listener.Value.Stop();
+                }
             }
 
             eventWaitHandle.Set();
