@@ -36,6 +36,9 @@ namespace Ems.Messaging.Tests
         {
             if (_Started)
                 _DataSource.Stop();
+            // A file that the stopped poller did not hand on would reach the next test's host.
+            foreach (string file in Directory.GetFiles(WorkFolder))
+                File.Delete(file);
         }
 
         private DataSourceItemState State(string queueName)
