@@ -16,7 +16,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job1_Initialize_registers_the_EmsClient_queues_with_their_parameters()
+        public void Initialize_registers_the_EmsClient_queues_with_their_parameters()
         {
             _Client.Enqueue("client.plain", "one", "L");
 
@@ -25,7 +25,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job2_Enqueue_sends_the_label_as_MsgType_and_the_additional_value_as_MessageID()
+        public void Enqueue_sends_the_label_as_MsgType_and_the_additional_value_as_MessageID()
         {
             _Client.Enqueue("client.plain", "<o/>", "NewOrder", "Id-2");
 
@@ -34,13 +34,13 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job3_Enqueue_refuses_a_queue_that_Initialize_did_not_register()
+        public void Enqueue_refuses_a_queue_that_Initialize_did_not_register()
         {
             Assert.Throws<ApplicationException>(() => _Client.Enqueue("nope", "x", "y"));
         }
 
         [Fact]
-        public void Job4_Enqueue_traces_and_after_a_failed_send_reconnects()
+        public void Enqueue_traces_and_after_a_failed_send_reconnects()
         {
             const string url = "tcp://localhost:7303";
             string sent = Guid.NewGuid().ToString(), failed = Guid.NewGuid().ToString(), again = Guid.NewGuid().ToString();

@@ -47,7 +47,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job5_Initialize_makes_the_work_folders_and_registers_the_listener_queues()
+        public void Initialize_makes_the_work_folders_and_registers_the_listener_queues()
         {
             Assert.True(Directory.Exists(Path.Combine(WorkFolder, "cache")));
             Assert.True(Directory.Exists(Path.Combine(WorkFolder, "error")));
@@ -56,7 +56,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job6_a_received_message_is_handed_to_the_host_and_its_file_deleted()
+        public void A_received_message_is_handed_to_the_host_and_its_file_deleted()
         {
             Start();
             _Client.Enqueue("ds.orders", "<o id=\"6\"/>", "NewOrder");
@@ -68,7 +68,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job7_the_script_name_follows_the_messageTypePath()
+        public void The_script_name_follows_the_messageTypePath()
         {
             Start();
             _Client.Enqueue("ds.orders", "msgtype", "NewOrder");
@@ -103,7 +103,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job8_files_left_from_an_earlier_run_are_handed_to_the_host_after_Start()
+        public void Files_left_from_an_earlier_run_are_handed_to_the_host_after_Start()
         {
             string file = Path.Combine(WorkFolder, "earlier.txt");
             File.WriteAllText(file, "{\"Source\":\"earlier\",\"ScriptName\":\"Left\",\"Message\":\"from before\"}");
@@ -116,7 +116,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job9_GetState_reports_each_listener_queue()
+        public void GetState_reports_each_listener_queue()
         {
             DateTime before = DateTime.UtcNow;
             Start();
@@ -130,7 +130,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job10_a_listener_that_cannot_connect_is_notified_once_and_retried()
+        public void A_listener_that_cannot_connect_is_notified_once_and_retried()
         {
             const string url = "tcp://localhost:7302";
             try
@@ -152,7 +152,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job11_a_message_that_cannot_be_cached_goes_to_the_error_folder()
+        public void A_message_that_cannot_be_cached_goes_to_the_error_folder()
         {
             string cache = Path.Combine(WorkFolder, "cache"), text = Guid.NewGuid().ToString();
             Start();
@@ -178,7 +178,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job12_13_a_file_the_host_cannot_take_is_notified_once_and_stays()
+        public void A_file_the_host_cannot_take_is_notified_once_and_stays()
         {
             File.WriteAllText(Path.Combine(WorkFolder, "a.txt"), "");
             File.WriteAllText(Path.Combine(WorkFolder, "b.txt"), "");
@@ -209,7 +209,7 @@ namespace Ems.Messaging.Tests
         }
 
         [Fact]
-        public void Job14_after_Stop_nothing_more_reaches_the_host()
+        public void After_Stop_nothing_more_reaches_the_host()
         {
             Start();
             _DataSource.Stop();
