@@ -978,17 +978,17 @@ namespace Ems.Messaging
         public long GetParameter(string paramName, long defaultValue)
         {
             long result = defaultValue;
-            // The key is fixed, so paramName is not used; a value that does not parse sets result
-            // to 0, and the check below then turns it into 10.
-            string s = System.Configuration.ConfigurationManager.AppSettings["TimeBetweenFailures"];
+            // A value that does not parse sets result to 0, and the check below then turns it into
+            // the default.
+            string s = System.Configuration.ConfigurationManager.AppSettings[paramName];
             if (!string.IsNullOrEmpty(s))
             {
                 long.TryParse(s, out result);
             }
             if (result <= 0)
             {
-                // Zero, negative or unparseable settings become 10 minutes, not defaultValue.
-                result = 10L;
+                // Zero, negative or unparseable settings become the default.
+                result = defaultValue;
             }
 
             return result;
