@@ -188,24 +188,16 @@ namespace Ems.Messaging.Tests
             string file = files[0];
             File.WriteAllText(file, "{ not json");
             File.WriteAllText(files[1], "{\"Source\":\"later\",\"ScriptName\":\"Later\",\"Message\":\"after\"}");
-            try
-            {
-                Start();
+            Start();
 
-                TestHost.WaitFor(() => _Host.Calls("CreateMessage").Length == 1);
-                Assert.Equal("CreateMessage|later|Later|after|", _Host.Calls("CreateMessage")[0]);
-                TestHost.WaitFor(() => _Host.Calls("SendSMS|AILDB").Length == 1);
-                // Several passes of the poller, 500 ms apart, fail on the same file.
-                System.Threading.Thread.Sleep(1500);
-                Assert.Equal(new[] { "SendEmail|AILDB_CREATEMESSAGE_FAILED" }, _Host.Calls("SendEmail|AILDB"));
-                Assert.Single(_Host.Calls("SendSMS|AILDB"));
-                Assert.True(File.Exists(file));
-            }
-            finally
-            {
-                File.Delete(file);
-                File.Delete(files[1]);
-            }
+            TestHost.WaitFor(() => _Host.Calls("CreateMessage").Length == 1);
+            Assert.Equal("CreateMessage|later|Later|after|", _Host.Calls("CreateMessage")[0]);
+            TestHost.WaitFor(() => _Host.Calls("SendSMS|AILDB").Length == 1);
+            // Several passes of the poller, 500 ms apart, fail on the same file.
+            System.Threading.Thread.Sleep(1500);
+            Assert.Equal(new[] { "SendEmail|AILDB_CREATEMESSAGE_FAILED" }, _Host.Calls("SendEmail|AILDB"));
+            Assert.Single(_Host.Calls("SendSMS|AILDB"));
+            Assert.True(File.Exists(file));
         }
 
         [Fact]
